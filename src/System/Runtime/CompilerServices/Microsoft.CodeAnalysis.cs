@@ -8,9 +8,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int g)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = g;
+            Version = version;
         }
     }
 }
